@@ -1,0 +1,3 @@
+@rem Platzhalter für das BauDoku-Programm (nicht Teil dieses Repositorys): startet den Server.
+@echo off
+powershell -ExecutionPolicy Bypass -File "%~dp0server.ps1"

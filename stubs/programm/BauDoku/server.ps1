@@ -1,0 +1,2 @@
+# Platzhalter für das BauDoku-Programm (nicht Teil dieses Repositorys).
+Write-Host "BauDoku (Platzhalter) – Port 8080"
