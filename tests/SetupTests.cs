@@ -27,10 +27,11 @@ public class SetupTests {
         Environment.SetEnvironmentVariable("PATH", Stubs + ":/usr/bin:/bin");
     }
 
-    // Ruft die (private) Methode von Setup auf und gibt jeder Meldung die nächste Antwort; eine weitere wird mit Cancel geschlossen.
+    // Ruft die (private) Methode von Setup auf und gibt jeder Meldung die nächste Antwort; eine weitere wird mit Cancel geschlossen; gezeigt zählt die Meldungen dieses Aufrufs.
     object Aufrufen(string methode, params DialogResult[] antworten) {
         var offen = new Queue<DialogResult>(antworten);
         Form beantwortet = null;
+        gezeigt = 0;
         using (var timer = new System.Windows.Forms.Timer { Interval = 50 }) {
             timer.Tick += (s, e) => {
                 foreach (Form f in Application.OpenForms) {
@@ -77,7 +78,6 @@ public class SetupTests {
     [Fact]
     public void FirewallRegelVorhandenOderNetshFehlt() {
         Assert.Equal(true, Aufrufen("FirewallFreigeben", DialogResult.OK));
-        gezeigt = 0;
         Assert.Equal(true, Aufrufen("FirewallFreigeben"));
         Assert.Equal(0, gezeigt);
 
@@ -92,12 +92,11 @@ public class SetupTests {
 
         Assert.StartsWith("• Tailscale ist installiert – Adresse für unterwegs",
             (string)Aufrufen("TailscaleAnbieten", DialogResult.Yes, DialogResult.OK, DialogResult.OK));
-        Assert.Equal(4, gezeigt);
+        Assert.Equal(3, gezeigt);
         string gestartet = Path.Combine(programme, "tailscale-ipn.exe.gestartet");
         for (int i = 0; i < 100 && !File.Exists(gestartet); i++) Thread.Sleep(50);
         Assert.True(File.Exists(gestartet));
 
-        gezeigt = 0;
         Assert.Contains("ist installiert – BauDoku ist auch unterwegs", (string)Aufrufen("TailscaleAnbieten"));
         Assert.Equal(0, gezeigt);
     }
