@@ -43,13 +43,13 @@ static class Setup {
                     if (rel.Length == 0) continue;
                     // Projektdaten werden NIE überschrieben (Kunden, Berichte, Fotos, Belege)
                     if (rel.StartsWith("daten/", StringComparison.OrdinalIgnoreCase)) continue;
-                    string ziel2 = Path.GetFullPath(Path.Combine(ziel, rel));
-                    if (!ziel2.StartsWith(basis, StringComparison.OrdinalIgnoreCase)) continue; // Zip-Slip-Schutz
+                    string zielPfad = Path.GetFullPath(Path.Combine(ziel, rel));
+                    if (!zielPfad.StartsWith(basis, StringComparison.OrdinalIgnoreCase)) continue; // Zip-Slip-Schutz
                     if (rel.EndsWith("/")) {
-                        Directory.CreateDirectory(ziel2);
+                        Directory.CreateDirectory(zielPfad);
                     } else {
-                        Directory.CreateDirectory(Path.GetDirectoryName(ziel2));
-                        eintrag.ExtractToFile(ziel2, true);
+                        Directory.CreateDirectory(Path.GetDirectoryName(zielPfad));
+                        eintrag.ExtractToFile(zielPfad, true);
                     }
                 }
             }
