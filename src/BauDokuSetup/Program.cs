@@ -118,12 +118,12 @@ static class Setup {
         if (Ausfuehren("winget", "install --id Tailscale.Tailscale -e --silent --accept-source-agreements --accept-package-agreements", false) >= 0
             && TailscaleExe() != null) return true;
         try {   // Fallback: offizielles Setup-Paket (Tailscale Inc.) – nur installieren, wenn die Signatur stimmt
-            string msi = Path.Combine(Path.GetTempPath(), "tailscale-setup-latest.exe");
+            string installer = Path.Combine(Path.GetTempPath(), "tailscale-setup-latest.exe");
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            using (WebClient wc = new WebClient()) wc.DownloadFile("https://pkgs.tailscale.com/stable/tailscale-setup-latest.exe", msi);
-            X509Certificate sig = X509Certificate.CreateFromSignedFile(msi);
+            using (WebClient wc = new WebClient()) wc.DownloadFile("https://pkgs.tailscale.com/stable/tailscale-setup-latest.exe", installer);
+            X509Certificate sig = X509Certificate.CreateFromSignedFile(installer);
             if (sig.Subject.IndexOf("Tailscale", StringComparison.OrdinalIgnoreCase) < 0) return false;
-            ProcessStartInfo psi = new ProcessStartInfo(msi);
+            ProcessStartInfo psi = new ProcessStartInfo(installer);
             psi.UseShellExecute = true;
             using (Process p = Process.Start(psi)) p.WaitForExit();   // wartet auf den Installer (UAC)
             return TailscaleExe() != null;
